@@ -10,11 +10,10 @@ namespace Microsoft.Xrm.Tooling.CrmConnectControl {
     /// </summary>
     public class ConnectionManager {
         public CrmServiceClient CrmSvc { get; private set; }
-        public string ConnectedOrgFriendlyName { get; private set; }
+        public string ConnectedOrgFriendlyName => CrmSvc.ConnectedOrgUniqueName;
 
         public void Connect(Uri orgUri) {
             CrmSvc = new CrmServiceClient(orgUri, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crm-records.csv"));
-            ConnectedOrgFriendlyName = CrmSvc.ConnectedOrgUniqueName;
         }
     }
 }

@@ -16,11 +16,10 @@ namespace Microsoft.Xrm.Tooling.Connector {
             ConnectedOrgUniqueName = path.Length > 0 ? path.Split('/')[0] : orgUri.Host.Split('.')[0];
             if (File.Exists(dataFile)) {
                 OrganizationServiceProxy = new CrmOrganizationStub(dataFile);
-                IsReady = true;
             }
         }
 
-        public bool IsReady { get; private set; }
+        public bool IsReady => OrganizationServiceProxy != null;
         public string ConnectedOrgUniqueName { get; private set; }
         public Uri CrmConnectOrgUriActual { get; private set; }
         public IOrganizationService OrganizationServiceProxy { get; private set; }
