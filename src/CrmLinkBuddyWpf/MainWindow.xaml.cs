@@ -137,11 +137,16 @@ namespace CrmLinkBuddyWpf {
                         foreach (Match crmRecordIdMatch in crmRecordIdMatches) {
                             // retrieve guid matched
                             string crmRecordIdMatched = crmRecordIdMatch.ToString();
-                            if (crmRecordIdMatched == Guid.Empty.ToString()) { continue; }
+                            if (crmRecordIdMatched == Guid.Empty.ToString()) {
+                                crmLinkBuilder.OutputPlainTextLine(inputFileLine);
+                                continue;
+                            }
                     
                             Guid guid = new Guid(crmRecordIdMatched.Replace("{", "").Replace("}", ""));
-                            // Identifiers already missed are not queried again within this run.
+                            // Identifiers already missed are not queried again within this run;
+                            // their line is still written as plain text.
                             if (crmRecordIdsNotFound.Contains(guid)) {
+                                crmLinkBuilder.OutputPlainTextLine(inputFileLine);
                                 continue;
                             }
 
@@ -205,6 +210,9 @@ namespace CrmLinkBuddyWpf {
 
         private void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
             btnGenerateHyperlinks.IsEnabled = true;
+            if (e.Error != null) {
+                System.Windows.MessageBox.Show("Generating hyperlinks failed: " + e.Error.Message);
+            }
         }
 
         private void btnExit_Click(object sender, System.Windows.RoutedEventArgs e) {
