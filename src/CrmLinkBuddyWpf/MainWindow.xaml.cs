@@ -121,11 +121,10 @@ namespace CrmLinkBuddyWpf {
                     inputFileLine = reader.ReadLine();
                     inputFileLineCount++;
                     if (!string.IsNullOrEmpty(inputFileLine)) {
-                        string updatedInputFileLine = inputFileLine;
                         MatchCollection crmRecordIdMatches = regex.Matches(inputFileLine);
 
                         if (crmRecordIdMatches.Count == 0) {
-                            crmLinkBuilder.OutputPlainTextLine(updatedInputFileLine);
+                            crmLinkBuilder.OutputPlainTextLine(inputFileLine);
                             UpdateProgressBar(inputFileLineCount);
                             // Inside a do-while, continue jumps to the loop condition and skips
                             // the progress update at the end of the body, so progress is updated
