@@ -37,7 +37,7 @@ namespace CrmLinkBuddyWpf {
             // ShowDialog returns only after the login window closes. The connection is used only
             // if the service reports ready.
             if (_crmLoginControl.CrmConnectionMgr != null && _crmLoginControl.CrmConnectionMgr.CrmSvc != null && _crmLoginControl.CrmConnectionMgr.CrmSvc.IsReady) {
-                _orgUniqueName = _crmLoginControl.CrmConnectionMgr.CrmSvc.ConnectedOrgUniqueName.ToString();
+                _orgUniqueName = _crmLoginControl.CrmConnectionMgr.CrmSvc.ConnectedOrgUniqueName;
                 string connectMsg = String.Format("Connected to CRM org {0} ({1})",
                         _crmLoginControl.CrmConnectionMgr.ConnectedOrgFriendlyName,
                         _orgUniqueName);
@@ -102,7 +102,7 @@ namespace CrmLinkBuddyWpf {
             var recordsFoundDictionary = new Dictionary<Guid, CrmRecordFinder.RetrievedEntityRecord>();
             var crmRecordIdsNotFound = new List<Guid>();
             // The link builder is created per run, so each run writes its own output.
-            var crmLinkBuilder = new CrmLinkHtmlBuilder(_crmLoginControl.CrmConnectionMgr.CrmSvc.CrmConnectOrgUriActual.AbsoluteUri.ToString());
+            var crmLinkBuilder = new CrmLinkHtmlBuilder(_crmLoginControl.CrmConnectionMgr.CrmSvc.CrmConnectOrgUriActual.AbsoluteUri);
             
             var entityRankManager = new CrmEntityRankManager(_orgUniqueName, _crmMetadataRetriever);
             _log.Debug("GetEntityNamesByMostOftenFound");
@@ -242,9 +242,9 @@ namespace CrmLinkBuddyWpf {
             if (sender is CrmLogin) {
                 // Closing goes through the dispatcher so the login window is touched on its own
                 // thread.
-                this.Dispatcher.Invoke((Action)(() => {
+                this.Dispatcher.Invoke(() => {
                     ((CrmLogin)sender).Close();
-                }));
+                });
             }
         }
 
