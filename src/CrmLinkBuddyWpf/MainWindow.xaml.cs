@@ -224,7 +224,7 @@ namespace CrmLinkBuddyWpf {
         }
 
         private void SetProgressBarMaxValue(int maxValue) {
-            // Called from the worker thread. Invoke blocks until the UI thread applies the value.
+            // Invoke blocks until the UI thread applies the value.
             Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                 new Action(() => {
                     pbProgress.Maximum = maxValue;
